@@ -17,6 +17,13 @@ namespace SydaTia.My
 		{
 		}
 	}
+	[System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
+	[System.CodeDom.Compiler.GeneratedCodeAttribute("MyTemplate", "10.0.0.0")]
+	internal static class MyProject
+	{
+		internal static readonly MyApplication Application = new MyApplication();
+		internal static readonly MyComputer Computer = new MyComputer();
+	}
 }
 
 #pragma warning restore 1591
