@@ -1274,8 +1274,8 @@ namespace melriDor
         {
             BitArray bitArray64x = new BitArray(this._valueI);
             byte[] xb = new byte[8];
-            bitArray64x.CopyTo(xb,startindex);
-            return xb[0];
+            bitArray64x.CopyTo(xb, 0);
+            return xb[startindex];
         }
         public long getInputValue
         {
