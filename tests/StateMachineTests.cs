@@ -130,9 +130,7 @@ namespace Tests
             sm.SetMsgOpt(StateMachine.eMsgOpt.STEPCHANGE, false);
             sm.SetNewStep(2);
             sm.SetMsgOptOn();
-            sm.Stop();
-            WaitFor(() => messages.Contains("SM:Stop"));
-            Thread.Sleep(50);
+            StopAndWait(sm, messages);
 
             Assert.DoesNotContain("SM:Start", messages);
             Assert.Contains("SM-STEP:Step Reserve 0 -> 1", messages);
