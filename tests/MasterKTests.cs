@@ -170,6 +170,17 @@ namespace Tests
                 Assert.Equal(0x0008, line.Plc.P[4]);
                 WaitFor(() => line.Plc.P[4] == 0);
 
+                var errors = new List<string>();
+                plc.Message += (s, e) => { if (e.IsError) errors.Add(e.Message); };
+                plc.RunMonitor(1);
+                for (int i = 0; i < 5; i++)
+                {
+                    Assert.True(plc.SetOutput(3, true, 20));
+                    WaitFor(() => line.Plc.P[4] == 0);
+                }
+                plc.StopMonitor();
+                Assert.Empty(errors);
+
                 Assert.False(plc.SetOutput(64, true));
                 Assert.Equal("SetOutput:ArrIndex Error = 64", plc.GetErrorMessage());
                 Assert.Throws<Exception>(() => plc.SetToggle(-1));
@@ -225,6 +236,11 @@ namespace Tests
                 Assert.True(nak.isNAK);
                 Assert.True(nak.isError);
                 Assert.Equal('R', nak.Command);
+
+                plc.RunMonitor(1);
+                for (int i = 0; i < 5; i++)
+                    Assert.Equal(reply, plc.UserWrite(plc.MakePacket(0x00, 'R', "SB", "%PW004", 2)));
+                plc.StopMonitor();
             }
         }
 

@@ -49,7 +49,7 @@ namespace melriDor
         protected bool[] OldvalueO;
 
         protected System.Threading.Thread thMonitor;    //쓰레드
-        protected System.Threading.ManualResetEvent _mre;       //뮤텍스 
+        protected System.Threading.AutoResetEvent _mre;       //뮤텍스 
         protected SerialPort _device;
         protected string _mreowner = string.Empty;
         public sRecvMessage LastRecvMessage;
@@ -402,8 +402,10 @@ namespace melriDor
             this._device.ReadTimeout = 2000;
             // DiscardNull drops received 0x00 bytes before they reach the frame reader.
             this._device.DiscardNull = true;
-            // The gate starts open, and each exchange closes it while a frame is in flight.
-            this._mre = new ManualResetEvent(true);
+            // The gate starts open, and each exchange closes it while a frame is in flight. A
+            // WaitOne that passes closes it at once and each Set lets one waiter through, so two
+            // exchanges never pass together.
+            this._mre = new AutoResetEvent(true);
             this.bRunMonitor = false;
             this.LoopDelay = 150;
             this.DICount = 64;
@@ -1008,8 +1010,13 @@ namespace melriDor
 
         public byte[] UserWrite(string command)
         {
-            // The gate stays closed during the exchange, so the monitor thread and SetOutput wait
-            // instead of interleaving frames.
+            // Waits at most one second for the gate, then keeps it closed during the exchange, so
+            // the monitor thread and SetOutput wait instead of interleaving frames.
+            if (!this._mre.WaitOne(1000))
+            {
+                this.RaiseMessage(true, "UserWrite Wait on timeout");
+                return null;
+            }
             this._mre.Reset();
             byte[] retBuffer = this.WriteSync(command);
             this._mre.Set();
@@ -1462,17 +1469,24 @@ namespace melriDor
                 else if (ret[0] == rSTX)
                 {
                     // The revert runs on a pool thread after Duration ms and sends the opposite
-                    // value. SetOutput has already returned by then, so a failure is reported only
-                    // through Message.
+                    // value under the gate. SetOutput has already returned by then, so a failure is
+                    // reported only through Message.
                     if (Duration != 0)
                     {
                         Task t = Task.Factory.StartNew(
                             () =>
                             {
                                 System.Threading.Thread.Sleep(Duration);
+                                if (!this._mre.WaitOne(1000))
+                                {
+                                    this.RaiseMessage(true, "SetOutput:Duration toggle Wait on timeout");
+                                    return;
+                                }
+                                this._mre.Reset();
                                 var szdevice2 = "00WSS0107%PX00" + Port.ToString("X2");
                                 var sendvar2 = szdevice2 + (Value ? "00" : "01");
                                 var ret2 = this.WriteSync(sendvar2);
+                                this._mre.Set();
                                 if (ret2 == null)
                                 {
                                     this.RaiseMessage(true, "SetOutput:Duration toggle Error:No Reponse");
