@@ -1193,7 +1193,8 @@ namespace melriDor
             GC.SuppressFinalize(this);
         }
         /// <summary>
-        /// Only the monitor flag is cleared here; closing the port is left to Close.
+        /// Clears the monitor flag, then closes and releases the port. The wait handle stays, since
+        /// the monitor thread can still run one pass after StopMonitor.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -1202,6 +1203,11 @@ namespace melriDor
             // Release unmanaged resources.  If disposing is false,
             // only the following code is executed.
             this.StopMonitor();
+            if (disposing)
+            {
+                this.Close();
+                this._device.Dispose();
+            }
 
             this.disposed = true;
         }
