@@ -424,7 +424,7 @@ namespace AR
         /// <param name="step"></param>
         public void SetCurrentStep(byte step)
         {
-            RaiseMessage("SM-STEP", string.Format("강제 스텝 변경 {0}->{1}", oldstep_, step));
+            RaiseMessage("SM-STEP", string.Format("강제 스텝 변경 {0}->{1}", Step, step));
             // The current step is set directly, so StepChanged is not raised and StepStartTime is
             // not reset. If newstep_ differs from the new value, the loop switches to newstep_ on
             // its next pass.
