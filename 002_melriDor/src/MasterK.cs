@@ -1488,7 +1488,6 @@ namespace melriDor
                                     this.RaiseMessage(true, "SetOutput:Duration toggle Wait on timeout");
                                     return;
                                 }
-                                this._mre.Reset();
                                 var szdevice2 = "00WSS0107%PX00" + Port.ToString("X2");
                                 var sendvar2 = szdevice2 + (Value ? "00" : "01");
                                 var ret2 = this.WriteSync(sendvar2);
