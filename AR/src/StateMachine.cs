@@ -5,7 +5,7 @@ using System.Threading;
 namespace AR
 {
     /// <summary>
-    /// StateMachince for Sequence
+    /// StateMachine for Sequence
     /// </summary>
     /// <example>
     /// stateMachine에 Step적용 하는 법
@@ -172,7 +172,7 @@ namespace AR
         {
             byte idx = (byte)opt;
             // True only when that option's bit is set in _messageOption.
-            return ((_messageOption & (1 << idx)) > 0) ? true : false;
+            return (_messageOption & (1 << idx)) > 0;
         }
 
         /// <summary>
@@ -478,13 +478,12 @@ namespace AR
         /// </summary>
         protected void StepApply()
         {
-            // backup and oldstep_ both hold the outgoing step. The event reports the move from
-            // that step to the reserved one.
-            byte backup = _step;
+            // oldstep_ holds the outgoing step. The event reports the move from that step to the
+            // reserved one.
             oldstep_ = _step;
             _step = newstep_;
             if (StepChanged != null)
-                StepChanged(this, new StepChangeEventArgs(backup, _step));
+                StepChanged(this, new StepChangeEventArgs(oldstep_, _step));
         }
     }
 }

@@ -114,13 +114,12 @@ namespace AR
         /// <param name="accSeq"></param>
         public void Update(int idx = 0, int accSeq = 1)
         {
-            int idxTemp = idx;
-            int nextStep = _runseq[idxTemp] + accSeq;
+            int nextStep = _runseq[idx] + accSeq;
             // The result is clamped instead of wrapped. For example, 250 + 10 gives 255, and 3 +
             // (-5) gives 0.
             if (nextStep < 0) nextStep = 0;
             if (nextStep > 255) nextStep = 255;
-            _runseq[idxTemp] = (byte)nextStep;
+            _runseq[idx] = (byte)nextStep;
             // Every step move restarts the slot timer, so GetTime measures time spent in the
             // current step.
             UpdateTime(idx);
