@@ -110,7 +110,7 @@ namespace melriDor
                 // Counts the start bit plus the data bits. Parity adds one bit, and StopBits.None
                 // adds nothing.
                 int each_char_bits = 1 + this._device.DataBits;
-                each_char_bits += ((int)this._device.Parity == 0 ? 0 : 1);
+                each_char_bits += (this._device.Parity == Parity.None ? 0 : 1);
                 switch (this._device.StopBits)
                 {
                     case StopBits.One:
@@ -140,7 +140,7 @@ namespace melriDor
             else
             {
                 int each_char_bits = 1 + this._device.DataBits;
-                each_char_bits += ((int)this._device.Parity == 0 ? 0 : 1);
+                each_char_bits += (this._device.Parity == Parity.None ? 0 : 1);
                 switch (this._device.StopBits)
                 {
                     case StopBits.One:
@@ -852,7 +852,7 @@ namespace melriDor
                     resp.DeviceLength = int.Parse(resp.Strbuffer.Substring(8, 2));
                     resp.VarName = resp.Strbuffer.Substring(10, resp.DeviceLength);
                     resp.Data = resp.Strbuffer.Substring(10 + resp.DeviceLength, 2);
-                    resp.DataLen = (int)(resp.Data.Length / 2);
+                    resp.DataLen = resp.Data.Length / 2;
                 }
             }
 
@@ -1093,12 +1093,12 @@ namespace melriDor
 
                         // 0x06 or 0x15 starts a new reply and drops anything collected before it,
                         // so leftovers ahead of the start byte never reach the parser.
-                        if (ch == 6 || ch == 21)
+                        if (ch == this.rSTX || ch == 21)
                         {
                             xbuffer.Clear();
                             xbuffer.Add((byte)ch);
                         }
-                        else if (ch == 3)
+                        else if (ch == this.rETX)
                         {
                             // 0x03 ends the frame. Any bytes after it stay in the port until the
                             // next Send discards them.
@@ -1246,8 +1246,8 @@ namespace melriDor
                 // Delays are computed after Open from the settings actually applied. With the
                 // default 19200 baud and 8 data bits, no parity and one stop bit, they come to 1
                 // ms between characters and 2 ms between frames.
-                this.interchar_delay = (int)this.GetIntercharDelay();
-                this.interframe_delay = (int)this.GetInterframeDelay();
+                this.interchar_delay = this.GetIntercharDelay();
+                this.interframe_delay = this.GetInterframeDelay();
             }
             catch (Exception e)
             {
