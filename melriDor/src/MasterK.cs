@@ -876,38 +876,32 @@ namespace melriDor
                     // therefore still describe the request this reply answers; for "%PW000" the
                     // type is "P".
                     var devtype = this.lastSendMessage.VarName.Substring(1, 1);
-                    var index = this.lastSendMessage.VarName.Substring(2, 1);
                     switch (devtype)
                     {
                         case "P":
-                            // Data must hold at least 32 characters. Four 8-digit groups are
-                            // taken: the first feeds the inputs and the third feeds the outputs.
-                            var bitarray64x = message.Data.Substring(0, 8);
-                            var bitarray64y = message.Data.Substring(8, 8);
-                            var bitarray64z = message.Data.Substring(16, 8);
-                            var bitarray64d = message.Data.Substring(24, 8);
+                            // Data must hold at least 24 characters. Of its 8-digit groups, the
+                            // first (P000-P001) feeds the inputs and the third (P004-P005) feeds
+                            // the outputs.
+                            var inputWords = message.Data.Substring(0, 8);
+                            var outputWords = message.Data.Substring(16, 8);
                             // Convert.ToInt32 with base 16 reads eight hex digits as two's
                             // complement. "FFFFFFFF" therefore becomes -1 instead of overflowing,
                             // and the bit pattern is kept.
-                            int iV64x = Convert.ToInt32(bitarray64x, 16);
-                            int iV64y = Convert.ToInt32(bitarray64y, 16);
-                            int iV64Ad = Convert.ToInt32(bitarray64d, 16);
-                            int iV64Ad2 = Convert.ToInt32(bitarray64z, 16);
-                            byte[] xb = BitConverter.GetBytes(iV64x).ToArray();
-                            byte[] yb = BitConverter.GetBytes(iV64y).ToArray();
-                            byte[] Ad = BitConverter.GetBytes(iV64Ad).ToArray();
-                            byte[] Ad2 = BitConverter.GetBytes(iV64Ad2).ToArray();
+                            int inputValue = Convert.ToInt32(inputWords, 16);
+                            int outputValue = Convert.ToInt32(outputWords, 16);
+                            byte[] inputBytes = BitConverter.GetBytes(inputValue);
+                            byte[] outputBytes = BitConverter.GetBytes(outputValue);
                             // Each 8-hex-digit group is read as two 16-bit words, with the first
                             // word placed in the low bytes. For "12345678" the bytes are 34 12 78
                             // 56, so pins 0-7 come from 0x34, pins 8-15 from 0x12 and pins 16-31
                             // from 0x5678. This relies on BitConverter giving little-endian bytes,
                             // as it does on Windows.
-                            BitArray bitArray = new BitArray(new byte[] { xb[2], xb[3], xb[0], xb[1] });
+                            BitArray inputBits = new BitArray(new byte[] { inputBytes[2], inputBytes[3], inputBytes[0], inputBytes[1] });
                             // The BitArray holds 32 bits, so only input pins 0 to 31 are written
                             // on each poll.
-                            for (int i = 0; i < bitArray.Length; i++)
+                            for (int i = 0; i < inputBits.Length; i++)
                             {
-                                this._valueI[i] = bitArray.Get(i);
+                                this._valueI[i] = inputBits.Get(i);
                                 if (this.OldvalueI[i] != this._valueI[i])
                                 {
                                     #region Event Raise
@@ -932,10 +926,10 @@ namespace melriDor
                             }
                             // Uses the same word swap as the inputs, so only output pins 0 to 31
                             // are written.
-                            BitArray bitArray2 = new BitArray(new byte[] { Ad2[2], Ad2[3], Ad2[0], Ad2[1] });
-                            for (int i = 0; i < bitArray2.Length; i++)
+                            BitArray outputBits = new BitArray(new byte[] { outputBytes[2], outputBytes[3], outputBytes[0], outputBytes[1] });
+                            for (int i = 0; i < outputBits.Length; i++)
                             {
-                                this._valueO[i] = bitArray2.Get(i);
+                                this._valueO[i] = outputBits.Get(i);
                                 if (this.OldvalueO[i] != this._valueO[i])
                                 {
                                     #region Event Raise
@@ -1144,11 +1138,11 @@ namespace melriDor
             this.RaiseDataMessage(eMsgType.Rx, ret);
 
 
-            sRecvMessage tmprt = this.Parse_RecvBuffer(ret);
+            sRecvMessage resp = this.Parse_RecvBuffer(ret);
 
             // A frame that ended but lacks a valid start or end byte also yields null. NAK and
             // error frames are still returned, so callers must check them.
-            if (tmprt.Buffer == null)
+            if (resp.Buffer == null)
             {
                 this.errorMessage = "sync buffer is null(2)";
                 this.RaiseMessage(true, this.errorMessage);
@@ -1156,7 +1150,7 @@ namespace melriDor
             }
 
             // Returns the raw frame bytes, not the parsed message, so callers parse again.
-            return tmprt.Buffer;
+            return resp.Buffer;
         }
 
         #region Public Custom Methods
@@ -1285,22 +1279,21 @@ namespace melriDor
         }
         public byte getInputValueToByte(int startindex)
         {
-            BitArray bitArray64x = new BitArray(this._valueI);
-            byte[] xb = new byte[8];
-            bitArray64x.CopyTo(xb, 0);
-            return xb[startindex];
+            BitArray inputBits = new BitArray(this._valueI);
+            byte[] inputBytes = new byte[8];
+            inputBits.CopyTo(inputBytes, 0);
+            return inputBytes[startindex];
         }
         public long getInputValue
         {
             get
             {
-                BitArray bitArray64x = new BitArray(this._valueI);
-                byte[] xb = new byte[8];
-                bitArray64x.CopyTo(xb, 0);
+                BitArray inputBits = new BitArray(this._valueI);
+                byte[] inputBytes = new byte[8];
+                inputBits.CopyTo(inputBytes, 0);
                 // Pin 0 is bit 0 of the result and pin 63 is the sign bit. With only pins 0 and 8
                 // on, the value is 257.
-                long LngValue = BitConverter.ToInt64(xb, 0);
-                return LngValue;
+                return BitConverter.ToInt64(inputBytes, 0);
             }
         }
 
@@ -1479,7 +1472,7 @@ namespace melriDor
                     // reported only through Message.
                     if (Duration != 0)
                     {
-                        Task t = Task.Factory.StartNew(
+                        Task.Factory.StartNew(
                             () =>
                             {
                                 System.Threading.Thread.Sleep(Duration);
@@ -1488,8 +1481,7 @@ namespace melriDor
                                     this.RaiseMessage(true, "SetOutput:Duration toggle Wait on timeout");
                                     return;
                                 }
-                                var szdevice2 = "00WSS0107%PX00" + Port.ToString("X2");
-                                var sendvar2 = szdevice2 + (Value ? "00" : "01");
+                                var sendvar2 = szdevice + (Value ? "00" : "01");
                                 var ret2 = this.WriteSync(sendvar2);
                                 this._mre.Set();
                                 if (ret2 == null)
@@ -1556,8 +1548,6 @@ namespace melriDor
         [Description("")]
         protected void bwMonitor()
         {
-            DateTime a_t = DateTime.Now;
-            DateTime s_t = DateTime.Now;
             Stopwatch stw = new Stopwatch();
             // StopMonitor only clears the flag, so the thread ends after the pass in progress.
             while (this.bRunMonitor)
@@ -1633,15 +1623,15 @@ namespace melriDor
             var retBuffer = this.WriteSync(sendVal);
             if (retBuffer != null)
             {
-                sRecvMessage bm_rt = this.Parse_RecvBuffer(retBuffer);
+                sRecvMessage resp = this.Parse_RecvBuffer(retBuffer);
 
-                if (!bm_rt.isError)
+                if (!resp.isError)
                 {
-                    this.Run_RelayPortData(ref bm_rt);
+                    this.Run_RelayPortData(ref resp);
                     // Only error-free replies refresh lastrecvTime, which isValid depends on.
                     this.lastrecvTime = DateTime.Now;
                 }
-                this.LastRecvMessage = bm_rt;
+                this.LastRecvMessage = resp;
             }
 
             this._mre.Set();
