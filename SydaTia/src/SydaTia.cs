@@ -127,7 +127,7 @@ namespace SydaTia
 			tt = DateAndTime.Now;
 			// Timestamp is second-resolution text plus zero-padded milliseconds, e.g. 7 ms gives
 			// "24-03-05 14:02:09.007"; the type name is padded to 20 characters before the tab.
-			body = tt.ToString("yy-MM-dd HH:mm:ss") + "." + tt.Millisecond.ToString("000") + "\t" + TYPE.ToString().PadRight(20) + "\t" + bodymsg;
+			body = tt.ToString("yy-MM-dd HH:mm:ss") + "." + tt.Millisecond.ToString("000") + "\t" + TYPE.PadRight(20) + "\t" + bodymsg;
 			buffer.AppendLine(body);
 
 			//에러발생시에는 바로 플러싱
@@ -161,7 +161,7 @@ namespace SydaTia
 				FlushTime = DateAndTime.Now;
 				return true;
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				return false;
 			}
@@ -175,7 +175,7 @@ namespace SydaTia
 				// and read failure yields an empty string.
 				return My.MyProject.Computer.FileSystem.ReadAllText(file.FullName);
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				return "";
 			}
